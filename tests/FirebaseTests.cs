@@ -22,10 +22,11 @@ public class FirebaseTests : IDisposable
 
     public void Dispose() { client.Dispose(); firebase.Dispose(); }
 
-    async Task SignIn()
+    async Task<string> SignIn()
     {
-        firebase.AddAccount("cashier@example.com", "secret1");
+        var uid = firebase.AddAccount("cashier@example.com", "secret1");
         await client.SignIn("cashier@example.com", "secret1", CancellationToken.None);
+        return uid;
     }
 
     void Member(JsonNode member, int retentionDays)
@@ -38,8 +39,7 @@ public class FirebaseTests : IDisposable
     public async Task SignInStoresTheSession()
     {
         var changed = false; client.CredentialsChanged += () => changed = true;
-        var uid = firebase.AddAccount("cashier@example.com", "secret1");
-        await client.SignIn("cashier@example.com", "secret1", CancellationToken.None);
+        var uid = await SignIn();
         Assert.True(changed);
         Assert.Equal(uid, settings.Uid);
         Assert.Equal("cashier@example.com", settings.Email);
@@ -79,12 +79,12 @@ public class FirebaseTests : IDisposable
     }
 
     [Theory]
-    [InlineData(false, "receiver", 7, "Receiver authorization required or revoked")]
-    [InlineData(true, "receiver", 31, "Owner must set retentionDays from 1 to 30")]
-    public async Task RunEndsWhenTheDeviceIsNotAllowed(bool enabled, string role, int retentionDays, string status)
+    [InlineData(false, 7, "Receiver authorization required or revoked")]
+    [InlineData(true, 31, "Owner must set retentionDays from 1 to 30")]
+    public async Task RunEndsWhenTheDeviceIsNotAllowed(bool enabled, int retentionDays, string status)
     {
         await SignIn();
-        Member(new JsonObject { ["enabled"] = enabled, ["role"] = role }, retentionDays);
+        Member(new JsonObject { ["enabled"] = enabled, ["role"] = "receiver" }, retentionDays);
         await client.Run(CancellationToken.None).WaitAsync(Wait);
         Assert.Equal(status, statuses[^1]);
     }
