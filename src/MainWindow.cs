@@ -231,9 +231,11 @@ public sealed class MainWindow : Window, IDisposable
         client.CredentialsChanged += () => Dispatcher.Invoke(Save);
         client.Status += text => Dispatcher.Invoke(() => { SetStatus(text); tray.Text = "Whish Sync • " + (text.StartsWith("Connected") ? "connected" : "check status"); });
         // The retention days from each snapshot are stored, and Merge returns the events to pop
-        // up, depending on whether this is the initial snapshot and the catch-up setting.
+        // up, depending on whether this is the initial snapshot and the catch-up setting. A
+        // snapshot arriving while Stop runs is dropped; the next Start merges the stream again.
         client.Snapshot += (tree, initial, days) => Dispatcher.Invoke(() =>
         {
+            if (stopping) return;
             settings.RetentionDays = days;
             Save();
             var newest = journal!.Merge(tree, initial, settings.CatchUp, days);
